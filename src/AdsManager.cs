@@ -44,6 +44,7 @@ public class AdsManager : MonoBehaviour
         {
 
             Advertisement.Show();
+            StartCoroutine(WaitForAd());
         }
     }
 
@@ -68,6 +69,7 @@ public class AdsManager : MonoBehaviour
                 options = new ShowOptions { resultCallback = HandleShowRewardedMMResult };
             }
             Advertisement.Show("rewardedVideo", options);
+            StartCoroutine(WaitForAd());
         }
     }
 
