@@ -16,8 +16,8 @@ public static class Host
 {
 	const float FrameTime = 1f / 60;
 
-	// The level scene's UI: each panel with the Texts and Buttons GameManager names; the first
-	// panels start hidden.
+	// The level scene's UI: each panel with the Texts and Buttons GameManager names; the dialogs
+	// start hidden.
 	static readonly string[][] panels = {
 		new[] { "finalScore" },
 		new[] { "panelNextLevel", "levelBestNumber", "levelBonusNumber", "btnPlayNext", "btnResetNLevel" },
@@ -134,7 +134,7 @@ public static class Host
 		var canvas = new GameObject ("Canvas");
 		foreach (string[] panel in panels) {
 			GameObject group = Child (canvas, panel [0], Vector3.zero);
-			group.SetActive (panel [0].StartsWith ("panelHud") || panel [0].StartsWith ("panelT") || panel [0].StartsWith ("panelB"));
+			group.SetActive (new[] { "panelHud", "panelTutuorial", "panelBlocker" }.Contains (panel [0]));
 			typeof(GameManager).GetField (panel [0]).SetValue (game, group);
 			foreach (string name in panel.Skip (1)) {
 				GameObject element = Child (group, name, Vector3.zero);
@@ -142,7 +142,9 @@ public static class Host
 				field.SetValue (game, field.FieldType == typeof(Text) ? (object)element.AddComponent<Text> () : element.AddComponent<Button> ());
 			}
 		}
-		game.panelBlocker.AddComponent<CanvasGroup> ();
+		CanvasGroup blocker = game.panelBlocker.AddComponent<CanvasGroup> ();
+		blocker.alpha = 0;
+		blocker.blocksRaycasts = false;
 		foreach (string[] click in clicks.Select (c => c.Split (' ')))
 			((Button)typeof(GameManager).GetField (click [0]).GetValue (game)).onClick.AddListener ((UnityAction)Delegate.CreateDelegate (typeof(UnityAction), game, click [1]));
 		manager.SetActive (true);

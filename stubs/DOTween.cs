@@ -64,13 +64,13 @@ namespace DG.Tweening
 				begun = true;
 				begin ();
 			}
-			float left = Play (dt);
+			float left = Run (dt);
 			if (left >= 0 && onComplete != null)
 				onComplete ();
 			return left;
 		}
 
-		internal virtual float Play (float dt)
+		internal virtual float Run (float dt)
 		{
 			elapsed += dt;
 			float t = elapsed / duration;
@@ -113,7 +113,7 @@ namespace DG.Tweening
 			return this;
 		}
 
-		internal override float Play (float dt)
+		internal override float Run (float dt)
 		{
 			while (parts.Count > 0) {
 				var callback = parts [0] as TweenCallback;

@@ -30,12 +30,13 @@ namespace UnityEngine
 
 		public static Object Instantiate (Object original)
 		{
-			return Copy ((GameObject)original);
+			Transform t = ((GameObject)original).transform;
+			return Instantiate (original, t.localPosition, t.localRotation);
 		}
 
 		public static Object Instantiate (Object original, Vector3 position, Quaternion rotation)
 		{
-			GameObject copy = Copy ((GameObject)original, false);
+			GameObject copy = Copy ((GameObject)original);
 			copy.transform.position = position;
 			copy.transform.rotation = rotation;
 			copy.asset = false;
@@ -43,9 +44,9 @@ namespace UnityEngine
 			return copy;
 		}
 
-		// Copies the whole hierarchy with each component's fields; a field that points into the
-		// copied hierarchy is pointed at the copy.
-		static GameObject Copy (GameObject original, bool wake = true)
+		// Copies the whole hierarchy, kept out of the scene until placed, with each component's
+		// fields; a field that points into the copied hierarchy is pointed at the copy.
+		static GameObject Copy (GameObject original)
 		{
 			var map = new Dictionary<Object, Object> ();
 			GameObject copy = CopyTree (original, null, map);
@@ -64,10 +65,6 @@ namespace UnityEngine
 						f.SetValue (pair.Value, v);
 					}
 				}
-			}
-			if (wake) {
-				copy.asset = false;
-				Engine.Enable (copy);
 			}
 			return copy;
 		}
