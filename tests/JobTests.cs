@@ -9,9 +9,15 @@ using Xunit;
 
 [assembly: CollectionBehavior (DisableTestParallelization = true)]
 
-public class JobTests
+public class JobTests : IDisposable
 {
 	string saves = Path.Combine (Path.GetTempPath (), "game-tests", Guid.NewGuid ().ToString ("N"));
+
+	public void Dispose ()
+	{
+		if (Directory.Exists (saves))
+			Directory.Delete (saves, true);
+	}
 
 	// A fresh start of the program, with a saved preferences file when one is given.
 	void Start (string saved = null)

@@ -55,7 +55,7 @@ namespace UnityEngine
 			} catch (Exception e) {
 				while (e is System.Reflection.TargetInvocationException && e.InnerException != null)
 					e = e.InnerException;
-				Debug.LogError (e);
+				Debug.LogError (string.Join (" ", e.ToString ().Split ('\n').Take (2)).Replace ("\r", ""));
 			}
 		}
 
