@@ -26,17 +26,17 @@ public class PlayerController : MonoBehaviour
 		if (GameManager.instance == null || GameManager.instance.gameState != GameManager.State.Idle || isMoving)
 			return;
 		if (Input.GetKeyDown (KeyCode.UpArrow)) {
-			Move (new Vector3 (1, 0, 0), 90, "item move up");
+			Move (new Vector3 (1, 0, 0), 90, "item move up", item => item.CanMoveUp ());
 		} else if (Input.GetKeyDown (KeyCode.DownArrow)) {
-			Move (new Vector3 (-1, 0, 0), 270, "item move down");
+			Move (new Vector3 (-1, 0, 0), 270, "item move down", item => item.CanMoveDown ());
 		} else if (Input.GetKeyDown (KeyCode.LeftArrow)) {
-			Move (new Vector3 (0, 0, 1), 0, "item move left");
+			Move (new Vector3 (0, 0, 1), 0, "item move left", item => item.CanMoveLeft ());
 		} else if (Input.GetKeyDown (KeyCode.RightArrow)) {
-			Move (new Vector3 (0, 0, -1), 180, "item move right");
+			Move (new Vector3 (0, 0, -1), 180, "item move right", item => item.CanMoveRight ());
 		}
 	}
 
-	void Move (Vector3 direction, float angle, string pushMessage)
+	void Move (Vector3 direction, float angle, string pushMessage, System.Func<ItemController, bool> canPush)
 	{
 		Vector3 positionBefore = transform.localPosition;
 		Quaternion rotationBefore = playerMesh.transform.localRotation;
@@ -44,7 +44,7 @@ public class PlayerController : MonoBehaviour
 
 		RaycastHit hit;
 		if (Physics.Raycast (transform.position, direction, out hit, 1.0f)) {
-			if (hit.collider.gameObject.tag != "Item" || !CanPush (hit.collider.gameObject.GetComponent<ItemController> (), direction))
+			if (hit.collider.gameObject.tag != "Item" || !canPush (hit.collider.gameObject.GetComponent<ItemController> ()))
 				return;
 			Messenger.Broadcast (pushMessage, hit.collider.gameObject);
 		}
@@ -55,14 +55,5 @@ public class PlayerController : MonoBehaviour
 			GameManager.instance.AddPosition (gameObject.name, positionBefore, rotationBefore, transform.localPosition, playerMesh.transform.localRotation);
 			GameManager.instance.CheckForUndo ();
 		});
-	}
-
-	bool CanPush (ItemController item, Vector3 direction)
-	{
-		if (direction.x > 0)
-			return item.CanMoveUp ();
-		if (direction.x < 0)
-			return item.CanMoveDown ();
-		return direction.z > 0 ? item.CanMoveLeft () : item.CanMoveRight ();
 	}
 }
