@@ -125,7 +125,7 @@ public static class Host
 
 	static void BuildLevel ()
 	{
-		Add<Camera> ("Main Camera").gameObject.AddComponent<CameraFollow> ();
+		Add<Camera> ("Main Camera").gameObject.AddComponent<CameraFollow> ().tag = "MainCamera";
 		Add<HatGuyTouchButton> ("TouchButton");
 		var manager = new GameObject ("GameManager");
 		manager.SetActive (false);

@@ -246,9 +246,9 @@ public class GameManager : MonoBehaviour
 
 		}
 		if (Input.deviceOrientation == DeviceOrientation.LandscapeLeft || Input.deviceOrientation == DeviceOrientation.LandscapeRight) {
-			Camera.current.orthographicSize = 6.3f;
+			Camera.main.orthographicSize = 6.3f;
 		} else if (Input.deviceOrientation == DeviceOrientation.Portrait || Input.deviceOrientation == DeviceOrientation.PortraitUpsideDown) {
-			Camera.current.orthographicSize = 15;
+			Camera.main.orthographicSize = 15;
 		}
 
 	}
@@ -579,7 +579,7 @@ public class GameManager : MonoBehaviour
 
 		thisLevelRetryCounter++;
 		// WillPower is set only on exactly the fifth retry. thisLevelRetryCounter goes back to
-		// zero each time a level finishes loading in.
+		// zero when a level is completed and the next one begins.
 		if (thisLevelRetryCounter == 5) {
 			AchievementWillPower = true;
 			if (PHreferences.DEBUG) {
@@ -678,6 +678,8 @@ public class GameManager : MonoBehaviour
 
 			// When the only recorded move was the player's, nothing is left to restore.
 			if (AllMoves.Count == 0) {
+				CheckForUndo ();
+				gameState = State.Idle;
 				return;
 			}
 
@@ -960,8 +962,6 @@ public class GameManager : MonoBehaviour
 				withoutUndoRetry = 1;
 			}
 
-			thisLevelRetryCounter = 0;
-
 		} else {
 			ShowEndPackage ();
 		}
@@ -1047,6 +1047,7 @@ public class GameManager : MonoBehaviour
 		SocialManager.instance.AddScore (sumScore);
 
 		actualLevel++;
+		thisLevelRetryCounter = 0;
 		panelBlocker.GetComponent<CanvasGroup> ().blocksRaycasts = false;
 		finalScore.SetActive (false);
 		panelNextLevel.SetActive (false);
@@ -1098,6 +1099,10 @@ public class GameManager : MonoBehaviour
 
 	public void GameEnd ()
 	{
+		// One dead end costs one life, however many checks find it.
+		if (gameState == State.End) {
+			return;
+		}
 
 		if (PHreferences.DEBUG) {
 			Debug.Log ("gameEnd");

@@ -145,7 +145,9 @@ public class JobTests : IDisposable
 	public void DeadEndCostsOneLifeAndUndoingOutOfItGivesItBack ()
 	{
 		StartLevel2 ();
-		Moves ("up up right right down");
+		Moves ("left up up");
+		Type ("wait 1.5");
+		Moves ("right right right down");
 		Assert.Equal (GameManager.State.End, Game.gameState);
 		Assert.Equal (2, Tokens.totalLives);
 		Assert.NotNull (Find ("panelUndo"));
@@ -164,6 +166,9 @@ public class JobTests : IDisposable
 		Assert.Equal (new Vector3 (3, 0, 2), Pieces ("green") [0].transform.position);
 		Assert.Equal (new Vector3 (3, 0, 1), Position ("player_root(Clone)"));
 		Assert.Equal ("4", Text ("undoNumber"));
+		Type ("click btnUndo,click btnUndo");
+		Assert.Equal (new Vector3 (2, 0, 2), Position ("player_root(Clone)"));
+		Assert.False (Interactable ("btnUndo"));
 	}
 
 	[Fact]
@@ -348,9 +353,9 @@ public class JobTests : IDisposable
 	{
 		StartTutorial ();
 		Type ("orient Portrait");
-		Assert.Equal (15f, Camera.current.orthographicSize);
+		Assert.Equal (15f, Camera.main.orthographicSize);
 		Type ("orient LandscapeLeft");
-		Assert.Equal (6.3f, Camera.current.orthographicSize);
+		Assert.Equal (6.3f, Camera.main.orthographicSize);
 	}
 
 	[Fact]

@@ -337,8 +337,8 @@ namespace UnityEngine
 	{
 		public float orthographicSize = 5;
 
-		public static Camera current {
-			get { return Engine.Live ().Select (g => g.GetComponent<Camera> ()).FirstOrDefault (c => c != null); }
+		public static Camera main {
+			get { return Engine.Live ().Where (g => g.tag == "MainCamera").Select (g => g.GetComponent<Camera> ()).FirstOrDefault (c => c != null); }
 		}
 	}
 }
