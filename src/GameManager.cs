@@ -523,14 +523,14 @@ public class GameManager : MonoBehaviour
 		// level advances before leaving.
 		if (panelNextLevel.activeInHierarchy) {
 
-			string sumWords = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
+			string levelScoreKey = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
 
 		
 
-			if (PHreferences.instance.GetInt (sumWords, false) < levelScore) {
+			if (PHreferences.instance.GetInt (levelScoreKey, false) < levelScore) {
 
 				if (PHreferences.DEBUG) {
-					Debug.Log (PHreferences.instance.GetInt (sumWords, false).ToString () + levelScore.ToString ());
+					Debug.Log (PHreferences.instance.GetInt (levelScoreKey, false).ToString () + levelScore.ToString ());
 				}
 
 				PHreferences.instance.SetInt ("levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString (), levelScore);
@@ -763,9 +763,9 @@ public class GameManager : MonoBehaviour
 					// remaining lower indexes valid.
 					var sortedindexes = itemsToRemove.OrderByDescending (i => i);
 
-					foreach (int foo in sortedindexes) {
+					foreach (int index in sortedindexes) {
 						if (PHreferences.DEBUG) {
-							Debug.Log (foo.ToString ());
+							Debug.Log (index.ToString ());
 						}
 					}
 
@@ -1037,9 +1037,9 @@ public class GameManager : MonoBehaviour
 
 		}
 
-		string sumWords = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
+		string levelScoreKey = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
 
-		if (PHreferences.instance.GetInt (sumWords, false) < levelScore) {
+		if (PHreferences.instance.GetInt (levelScoreKey, false) < levelScore) {
 			PHreferences.instance.SetInt ("levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString (), levelScore);
 			sumScore = sumScore + levelScore;
 		}
@@ -1131,9 +1131,9 @@ public class GameManager : MonoBehaviour
 
 		panelNextLevel.SetActive (true);
 
-		string sumWords = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
+		string levelScoreKey = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
 
-		string levelBestResult = PHreferences.instance.GetInt (sumWords, false).ToString ();
+		string levelBestResult = PHreferences.instance.GetInt (levelScoreKey, false).ToString ();
 
 		// A stored best of 0 is taken to mean no best yet, so this run's score is shown instead.
 		if (levelBestResult == "0") {
@@ -1203,9 +1203,9 @@ public class GameManager : MonoBehaviour
 		}
 
 
-		// Despite the name, this keeps one object from each name group that has exactly one live
-		// member. A lone item can never be paired, so any such group ends the game.
-		var duplicates = items
+		// One object from each name group that has exactly one live member. A lone item can never
+		// be paired, so any such group ends the game.
+		var loneItems = items
 			.GroupBy (e => e.name)
 			.Where (e => e.Count () == 1)
 			.Select (e => e.First ());
@@ -1228,7 +1228,7 @@ public class GameManager : MonoBehaviour
 			StartCoroutine (FinalScore ());
 		} else {
 
-			foreach (GameObject entry in duplicates) {
+			foreach (GameObject entry in loneItems) {
 
 				if (PHreferences.DEBUG) {
 					Debug.Log ("samo je Jedan " + entry.name.ToString ());
@@ -1242,11 +1242,11 @@ public class GameManager : MonoBehaviour
 
 			}
 
-			var more = items
+			var groupItems = items
 				.GroupBy (e => e.name)
 				.Select (e => e.First ());
 
-			foreach (GameObject go in more) {
+			foreach (GameObject go in groupItems) {
 
 				if (PHreferences.DEBUG) {
 					Debug.Log ("ima po dva" + go.name);

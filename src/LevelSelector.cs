@@ -50,16 +50,16 @@ public class LevelSelector : MonoBehaviour
         {
             // Suffix after the last underscore, e.g. "level_12" gives "12". The label shows the
             // 1-based list position instead.
-            string subs = level.name.Substring(level.name.LastIndexOf("_") + 1);
+            string levelNo = level.name.Substring(level.name.LastIndexOf("_") + 1);
 
-            GameObject newPanelLabel = Instantiate(Resources.Load("Button_x"), transform.position, transform.rotation) as GameObject;
-            newPanelLabel.transform.SetParent(panelAllLevels.gameObject.transform);
-            newPanelLabel.GetComponentInChildren<Text>().text = (LevelsList.FindIndex(x => x.name == level.name) + 1).ToString();
-            newPanelLabel.name = "button_" + subs;
-            Button btn = newPanelLabel.GetComponent<Button>();
-            // subs is declared inside the loop, so each button's lambda keeps its own level
+            GameObject newButton = Instantiate(Resources.Load("Button_x"), transform.position, transform.rotation) as GameObject;
+            newButton.transform.SetParent(panelAllLevels.gameObject.transform);
+            newButton.GetComponentInChildren<Text>().text = (LevelsList.FindIndex(x => x.name == level.name) + 1).ToString();
+            newButton.name = "button_" + levelNo;
+            Button btn = newButton.GetComponent<Button>();
+            // levelNo is declared inside the loop, so each button's lambda keeps its own level
             // suffix.
-            btn.onClick.AddListener(() => SelectLevel(subs));
+            btn.onClick.AddListener(() => SelectLevel(levelNo));
 
             // Unlocks the first topLevel entries, e.g. topLevel 3 enables indices 0 to 2. Other
             // buttons keep the prefab's interactable setting.
