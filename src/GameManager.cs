@@ -490,7 +490,6 @@ public class GameManager : MonoBehaviour
 	{
 
 
-		string gtime = DateTime.Now.ToString ();
 		PHreferences.instance.SetString ("last gift time", DateTime.Now.ToString ());
 
 	}
@@ -655,8 +654,8 @@ public class GameManager : MonoBehaviour
 			// The stuck flags are cleared before restoring so that the next dead-end check in
 			// AfterDestroyItems starts fresh.
 			foreach (ItemController item in ElementsCollection.GetComponentsInChildren<ItemController> ()) {
-				item.GetComponent<ItemController> ().cOccured = false;
-				item.GetComponent<ItemController> ().dOccured = false;
+				item.cOccured = false;
+				item.dOccured = false;
 			}
 
 			TokenManager.instance.totalUndos--;
@@ -736,10 +735,7 @@ public class GameManager : MonoBehaviour
 									// A second move that ended where the first one began means the
 									// item moved twice. The item goes back to the earlier
 									// position, and both entries are removed.
-									var searchB = movesToSearch.Find (x => {
-										bool connectorTest = true;
-										return x.elementName == gameObj.name && x.elementPositionAfter == search.elementPositionBefore && gameObj.GetComponent<ItemController> ().isConnector == connectorTest;
-									});
+									var searchB = movesToSearch.Find (x => x.elementName == gameObj.name && x.elementPositionAfter == search.elementPositionBefore && gameObj.GetComponent<ItemController> ().isConnector);
 									if (searchB != null) {
 										gameObj.transform.localPosition = searchB.elementPositionBefore;
 										itemsToRemove.Add (AllMoves.IndexOf (searchB));
@@ -944,7 +940,7 @@ public class GameManager : MonoBehaviour
 			}
 			mySequence.AppendCallback (InstantiateParticle);
 
-			mySequence.Append (Player.gameObject.transform.DOScale (Vector3.one, 1f));
+			mySequence.Append (Player.transform.DOScale (Vector3.one, 1f));
 			mySequence.AppendCallback (BackToIdle);
 
 			if (tutorNo > 0) {
@@ -1023,7 +1019,7 @@ public class GameManager : MonoBehaviour
 	public void InstantiateParticle ()
 	{
 
-		GameObject playerParticle = Instantiate (Resources.Load ("ConnectParticle"), Player.transform.position + new Vector3 (0, 0, 0), transform.rotation) as GameObject; 
+		Instantiate (Resources.Load ("ConnectParticle"), Player.transform.position, transform.rotation);
 	}
 
 	public void LevelCompleted ()
@@ -1184,8 +1180,8 @@ public class GameManager : MonoBehaviour
 			}
 		}
 
-		levelBestNumber.GetComponent<Text> ().text = levelBestResult;
-		levelBonusNumber.GetComponent<Text> ().text = levelScore.ToString ();
+		levelBestNumber.text = levelBestResult;
+		levelBonusNumber.text = levelScore.ToString ();
 
 		CheckRetryButton ();
 	}
@@ -1231,7 +1227,7 @@ public class GameManager : MonoBehaviour
 			foreach (GameObject entry in loneItems) {
 
 				if (PHreferences.DEBUG) {
-					Debug.Log ("samo je Jedan " + entry.name.ToString ());
+					Debug.Log ("samo je Jedan " + entry.name);
 				}
 				if (PHreferences.DEBUG) {
 					Debug.Log ("GAME END");
@@ -1255,7 +1251,7 @@ public class GameManager : MonoBehaviour
 				// or dOccured set. One free item in the group keeps play going.
 				bool stuckAll = true;
 
-				foreach (GameObject stuck in items.Where(e=> e.name == go.name).Select (e => e)) {
+				foreach (GameObject stuck in items.Where(e=> e.name == go.name)) {
 					if (!stuck.GetComponent<ItemController> ().cOccured && !stuck.GetComponent<ItemController> ().dOccured) {
 						stuckAll = false;
 					}

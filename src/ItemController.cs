@@ -25,7 +25,7 @@ public class ItemController : MonoBehaviour {
 	/// <summary>
 	/// Start always replaces these Inspector values with InOutExpo and 0.15 s.
 	/// </summary>
-	public Ease ourEase = DG.Tweening.Ease.InOutSine;
+	public Ease ourEase = Ease.InOutSine;
 	public float easeTime = 0.01f;
 
 	private Vector3 posiBefore;
@@ -65,7 +65,7 @@ public class ItemController : MonoBehaviour {
 	/// Moving, repeat commands are ignored until the tween's CrossCheck runs.
 	/// </summary>
 	private void MoveUp (GameObject item) {
-		if (item.gameObject != gameObject)
+		if (item != gameObject)
 			return;
 		if (itemState != State.Moving) {
 			// The start pose is kept so CrossCheck can record the move's from/to pair with
@@ -81,7 +81,7 @@ public class ItemController : MonoBehaviour {
 	}
 
 	private void MoveDown (GameObject item) {
-		if (item.gameObject != gameObject)
+		if (item != gameObject)
 			return;
 		if (itemState != State.Moving) {
 			posiBefore = gameObject.transform.localPosition;
@@ -94,7 +94,7 @@ public class ItemController : MonoBehaviour {
 	}
 
 	private void MoveLeft (GameObject item) {
-		if (item.gameObject != gameObject)
+		if (item != gameObject)
 			return;
 		if (itemState != State.Moving) {
 			posiBefore = gameObject.transform.localPosition;
@@ -107,7 +107,7 @@ public class ItemController : MonoBehaviour {
 	}
 
 	private void MoveRight (GameObject item) {
-		if (item.gameObject != gameObject)
+		if (item != gameObject)
 			return;
 		if (itemState != State.Moving) {
 			posiBefore = gameObject.transform.localPosition;
@@ -191,19 +191,19 @@ public class ItemController : MonoBehaviour {
         // Order: +x, -x, -z, +z. These rays start at centre height, not 0.5 above it.
         bool[] tempChecks = new bool[4] { false, false, false, false };
         RaycastHit hit;
-		Physics.Raycast(new Vector3(gameObject.transform.position.x, gameObject.transform.position.y, gameObject.transform.position.z), new Vector3 (1, 0, 0), out hit, 1.0f);
+		Physics.Raycast(gameObject.transform.position, new Vector3 (1, 0, 0), out hit, 1.0f);
 		if (hit.collider != null && hit.collider.gameObject.tag == "Wall") {
 			tempChecks[0] = true;
 		}
-		Physics.Raycast(new Vector3(gameObject.transform.position.x, gameObject.transform.position.y, gameObject.transform.position.z), new Vector3 (-1, 0, 0), out hit, 1.0f);
+		Physics.Raycast(gameObject.transform.position, new Vector3 (-1, 0, 0), out hit, 1.0f);
 		if (hit.collider != null && hit.collider.gameObject.tag == "Wall") {
 			tempChecks[1] = true;
 		}
-		Physics.Raycast(new Vector3(gameObject.transform.position.x, gameObject.transform.position.y, gameObject.transform.position.z), new Vector3 (0, 0, -1), out hit, 1.0f);
+		Physics.Raycast(gameObject.transform.position, new Vector3 (0, 0, -1), out hit, 1.0f);
 		if (hit.collider != null && hit.collider.gameObject.tag == "Wall") {
 			tempChecks[2] = true;
 		}
-		Physics.Raycast(new Vector3(gameObject.transform.position.x, gameObject.transform.position.y, gameObject.transform.position.z), new Vector3 (0, 0, 1), out hit, 1.0f);
+		Physics.Raycast(gameObject.transform.position, new Vector3 (0, 0, 1), out hit, 1.0f);
 		if (hit.collider != null && hit.collider.gameObject.tag == "Wall") {
 			tempChecks[3] = true;
 		}
@@ -290,13 +290,13 @@ public class ItemController : MonoBehaviour {
 	}
 
 	private void OnConnectItems (GameObject item) {
-		if (gameObject == item.gameObject && itemState == State.Connected) {
+		if (gameObject == item && itemState == State.Connected) {
 			if (GameManager.instance.soundEnabled)
 				Messenger.Broadcast("play sfx", "interlogic_match");
 			// Flattens to (0,1,0) over one second, then OnItemDestroy sets zero scale. The piece
 			// stays active but counts as gone.
 			item.transform.DOScale(new Vector3(0, 1, 0), 1f).SetEase(Ease.OutSine).OnComplete(OnItemDestroy);
-			GameObject particleClone = Instantiate(Resources.Load("ConnectParticle"), item.transform.position + new Vector3(0f, 0f, 0f), transform.rotation) as GameObject;
+			Instantiate(Resources.Load("ConnectParticle"), item.transform.position, transform.rotation);
 		}
 	}
 
@@ -319,7 +319,7 @@ public class ItemController : MonoBehaviour {
 	private void CheckLevelEnd () {
         GameObject[] items = GameObject.FindGameObjectsWithTag("Item");
         items = items.Where(x => x.transform.localScale != Vector3.zero).ToArray();
-        IEnumerable<GameObject> groupItems = items.ToArray().GroupBy(e => e.name)
+        IEnumerable<GameObject> groupItems = items.GroupBy(e => e.name)
                                            .Select(e => e.First<GameObject>());
         foreach (var item in groupItems) {
             bool cPass = true;

@@ -53,7 +53,7 @@ public class LevelSelector : MonoBehaviour
             string levelNo = level.name.Substring(level.name.LastIndexOf("_") + 1);
 
             GameObject newButton = Instantiate(Resources.Load("Button_x"), transform.position, transform.rotation) as GameObject;
-            newButton.transform.SetParent(panelAllLevels.gameObject.transform);
+            newButton.transform.SetParent(panelAllLevels.transform);
             newButton.GetComponentInChildren<Text>().text = (LevelsList.FindIndex(x => x.name == level.name) + 1).ToString();
             newButton.name = "button_" + levelNo;
             Button btn = newButton.GetComponent<Button>();
