@@ -700,7 +700,7 @@ public class GameManager : MonoBehaviour
 					// A zero "after" position marks a move in which an item was consumed. Those
 					// items are found by their zero scale and restored from this player step's
 					// moves.
-					if (AllMoves [lastIndex].elementPositionAfter == new Vector3 (0, 0, 0)) {
+					if (AllMoves [lastIndex].elementPositionAfter == Vector3.zero) {
 
 						List<Move> movesToSearch = AllMoves.ToList ();
 						// Only the moves after the most recent player move are searched. With
@@ -727,7 +727,7 @@ public class GameManager : MonoBehaviour
 									if (PHreferences.DEBUG) {
 										Debug.Log ("la " + AllMoves.IndexOf (search) + search.elementName + search.elementPositionBefore.ToString () + search.elementPositionAfter.ToString () + gameObj.name + gameObj.transform.localPosition.ToString ());
 									}
-									gameObj.transform.localScale = new Vector3 (1, 1, 1);
+									gameObj.transform.localScale = Vector3.one;
 									gameObj.GetComponent<ItemController> ().itemState = ItemController.State.Idle;
 
 									gameObj.transform.localPosition = search.elementPositionBefore;

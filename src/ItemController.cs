@@ -238,7 +238,7 @@ public class ItemController : MonoBehaviour {
 				connected = true;
 				// Set before the broadcast, because OnConnectItems acts only on a Connected item.
 				hit.collider.gameObject.GetComponent<ItemController>().itemState = State.Connected;
-				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, new Vector3(0f, 0f, 0f), gameObject.transform.localRotation);
+				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, Vector3.zero, gameObject.transform.localRotation);
 				Messenger.Broadcast("item connect", hit.collider.gameObject);
 			}
 		}
@@ -248,7 +248,7 @@ public class ItemController : MonoBehaviour {
 			if (hit.collider.gameObject.name == gameObject.name) {
 				connected = true;
 				hit.collider.gameObject.GetComponent<ItemController>().itemState = State.Connected;
-				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, new Vector3(0f, 0f, 0f), gameObject.transform.localRotation);
+				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, Vector3.zero, gameObject.transform.localRotation);
 				Messenger.Broadcast("item connect", hit.collider.gameObject);
 			}
 		}
@@ -258,7 +258,7 @@ public class ItemController : MonoBehaviour {
 			if (hit.collider.gameObject.name == gameObject.name) {
 				connected = true;
 				hit.collider.gameObject.GetComponent<ItemController>().itemState = State.Connected;
-				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, new Vector3(0f, 0f, 0f), gameObject.transform.localRotation);
+				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, Vector3.zero, gameObject.transform.localRotation);
 				Messenger.Broadcast("item connect", hit.collider.gameObject);
 			}
 		}
@@ -268,7 +268,7 @@ public class ItemController : MonoBehaviour {
 			if (hit.collider.gameObject.name == gameObject.name) {
 				connected = true;
 				hit.collider.gameObject.GetComponent<ItemController>().itemState = State.Connected;
-				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, new Vector3(0f, 0f, 0f), gameObject.transform.localRotation);
+				GameManager.instance.AddPosition(hit.collider.gameObject.name, hit.collider.gameObject.transform.localPosition, hit.collider.gameObject.transform.localRotation, Vector3.zero, gameObject.transform.localRotation);
 				Messenger.Broadcast("item connect", hit.collider.gameObject);
 			}
 		}
@@ -279,7 +279,7 @@ public class ItemController : MonoBehaviour {
 			itemState = State.Connected;
 			isConnector = true;
 			GameManager.instance.AddPosition(gameObject.name, posiBefore, rotaBefore, gameObject.transform.localPosition, gameObject.transform.localRotation);
-			GameManager.instance.AddPosition(gameObject.name, gameObject.transform.localPosition, gameObject.transform.localRotation, new Vector3(0f, 0f, 0f), gameObject.transform.localRotation);
+			GameManager.instance.AddPosition(gameObject.name, gameObject.transform.localPosition, gameObject.transform.localRotation, Vector3.zero, gameObject.transform.localRotation);
 			OnConnectItems(gameObject);
 		} else {
 			GameManager.instance.AddPosition(gameObject.name, posiBefore, rotaBefore, gameObject.transform.localPosition, gameObject.transform.localRotation);
