@@ -2,8 +2,6 @@ using UnityEngine;
 using System.Collections;
 
 public class AutoKillParticle : MonoBehaviour {
-	public AutoKillParticle(){}
-
 	public void Start () {
 		// Removes the whole object three seconds after Start, whether or not its particles have
 		// finished.

@@ -8,11 +8,6 @@ public class CameraFollow : MonoBehaviour {
 	public bool isActivated;
 	private Vector3 cameraStartPositon;
 
-	public CameraFollow()
-	{
-
-	}
-
 	private void Enable()
 	{
 

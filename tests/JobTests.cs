@@ -1,5 +1,5 @@
-// One short test for each job of the game (../shared/JOBS.md), played through the example host as
-// a player would type it, then the rules those jobs rest on.
+// One short test for each job of the game, played through the example host as a player would
+// type it, then the rules those jobs rest on.
 using System;
 using System.IO;
 using System.Linq;
