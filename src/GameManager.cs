@@ -532,7 +532,7 @@ public class GameManager : MonoBehaviour
 					Debug.Log (PHreferences.instance.GetInt (levelScoreKey, false).ToString () + levelScore.ToString ());
 				}
 
-				PHreferences.instance.SetInt ("levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString (), levelScore);
+				PHreferences.instance.SetInt (levelScoreKey, levelScore);
 				sumScore = sumScore + levelScore;
 			}
 
@@ -1036,7 +1036,7 @@ public class GameManager : MonoBehaviour
 		string levelScoreKey = "levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString ();
 
 		if (PHreferences.instance.GetInt (levelScoreKey, false) < levelScore) {
-			PHreferences.instance.SetInt ("levelscore_" + LevelSelector.instance.currentPack + "_" + actualLevel.ToString (), levelScore);
+			PHreferences.instance.SetInt (levelScoreKey, levelScore);
 			sumScore = sumScore + levelScore;
 		}
 
